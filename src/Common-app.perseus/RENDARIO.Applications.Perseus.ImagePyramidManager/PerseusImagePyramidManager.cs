@@ -615,7 +615,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 MultiChannelPreprocessParameters preprocessParameters = CreatePreprocessParameters(layer);
                 if (preprocessParameters != null)
                 {
-                    string pyramidLocation = this.GetPyramidLocation(projectService.CurrentProject, layer);
+                    string pyramidLocation = GetPyramidLocation(projectService.CurrentProject, layer);
                     preprocessParameters.WriteToFile(pyramidLocation);
                     pyramid.SetPreprocessParameters(preprocessParameters);
                     OnImageChanged(layer.Guid, Rectangle.Empty);
