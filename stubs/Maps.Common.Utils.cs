@@ -1,9 +1,11 @@
 // Stand-in for Maps.Common.Utils, the MAPS imaging utilities: pixel recoding, temporary file names,
 // and the host's reader of one image file (ImageFileHelper), which reads the file with WPF's
 // BitmapDecoder: a frame per z plane, one channel, one time frame, one series, and no stage size or origin.
+// The frames are loaded and frozen when the file is opened, so that a creator may read them on its own thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Rendario.Common.Quantities;
@@ -100,12 +102,14 @@ namespace Maps.Common.Utils
     public class ImageFileHelper : IDisposable
     {
         private Stream stream;
-        private BitmapDecoder decoder;
+        private List<BitmapFrame> frames;
 
         public ImageFileHelper(string path)
         {
             stream = File.OpenRead(path);
-            decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+            BitmapDecoder decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+            frames = decoder.Frames.ToList();
+            frames.ForEach(frame => frame.Freeze());
         }
 
         public event EventHandler ProgressChanged;
@@ -130,12 +134,12 @@ namespace Maps.Common.Utils
 
         public int NumZPlanes
         {
-            get { return decoder.Frames.Count; }
+            get { return frames.Count; }
         }
 
         public PixelFormat PixelFormat
         {
-            get { return decoder.Frames[0].Format; }
+            get { return frames[0].Format; }
         }
 
         public int? CameraRangeBits
@@ -145,12 +149,12 @@ namespace Maps.Common.Utils
 
         public int PixelWidth
         {
-            get { return decoder.Frames[0].PixelWidth; }
+            get { return frames[0].PixelWidth; }
         }
 
         public int PixelHeight
         {
-            get { return decoder.Frames[0].PixelHeight; }
+            get { return frames[0].PixelHeight; }
         }
 
         public Distance? Width
@@ -181,7 +185,7 @@ namespace Maps.Common.Utils
         public IEnumerable<ImagePart> GetImageParts()
         {
             SetProgress(0);
-            BitmapFrame frame = decoder.Frames[CurrentZPlane];
+            BitmapFrame frame = frames[CurrentZPlane];
             var part = new ImagePart(new ImageBuffer(frame), new System.Drawing.Rectangle(0, 0, frame.PixelWidth, frame.PixelHeight));
             SetProgress(1);
             yield return part;
@@ -199,7 +203,7 @@ namespace Maps.Common.Utils
             {
                 stream.Dispose();
                 stream = null;
-                decoder = null;
+                frames = null;
             }
         }
 
