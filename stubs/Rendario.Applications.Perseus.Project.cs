@@ -200,14 +200,24 @@ namespace Rendario.Applications.Perseus.Project
         public int TimeFrames { get; set; }
         public ILayerGroup PreviewTileLayer { get; private set; }
 
+        /// <summary>From the left of the first column's tiles to the right of the last column's.</summary>
         public Length TotalHfw
         {
-            get { return new Length(TileHfw.RawValue * (1 + (Columns - 1.0) * (1 - OverlapHorizontal.RawValue / 100.0))); }
+            get
+            {
+                StagePositioning positioning = CreateStagePositioning();
+                return positioning.GetTileArea_IgnoreScanRotation(0, Columns - 1).Right - positioning.GetTileArea_IgnoreScanRotation(0, 0).Left;
+            }
         }
 
+        /// <summary>From the bottom of the first row's tiles to the top of the last row's (Y points up).</summary>
         public Length TotalVfw
         {
-            get { return new Length(TileVfw.RawValue * (1 + (Rows - 1.0) * (1 - OverlapVertical.RawValue / 100.0))); }
+            get
+            {
+                StagePositioning positioning = CreateStagePositioning();
+                return positioning.GetTileArea_IgnoreScanRotation(0, 0).Bottom - positioning.GetTileArea_IgnoreScanRotation(Rows - 1, 0).Top;
+            }
         }
 
         public int DisplayPlane
