@@ -31,7 +31,7 @@ namespace Maps.Common.Pyramid
     public class ImagePyramid : IDisposable
     {
         public const string DefaultTilePathTemplate = @"l_{l}\c_{c}\tile_{r}.tif";
-        private const string DefinitionFileName = "ImagePyramid.xml";
+        internal const string DefinitionFileName = "ImagePyramid.xml";
         private const int DefaultStep = 2;
 
         private readonly TileImageProvider tileImageProvider;
@@ -168,7 +168,7 @@ namespace Maps.Common.Pyramid
             };
         }
 
-        private static XElement WriteSize(string name, SizeLength size)
+        internal static XElement WriteSize(string name, SizeLength size)
         {
             if (size == null)
                 return null;

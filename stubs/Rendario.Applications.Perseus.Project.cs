@@ -166,16 +166,8 @@ namespace Rendario.Applications.Perseus.Project
 
         public TileLayer(uint columns, uint rows)
         {
-            Columns = columns;
-            Rows = rows;
-            Tiles = new TileData[columns, rows];
-            for (int column = 0; column < columns; column++)
-            {
-                for (int row = 0; row < rows; row++)
-                {
-                    Tiles[column, row] = new TileData(this, column, row);
-                }
-            }
+            Tiles = new TileData[0, 0];
+            Resize(columns, rows, false, false);
             Planes = 1;
             TimeFrames = 1;
             PreviewTileLayer = new LayerGroup();
@@ -288,6 +280,34 @@ namespace Rendario.Applications.Perseus.Project
             }
         }
 
+        /// <summary>
+        /// The host grows the layer to columns by rows: its tiles keep their images, moved by the columns
+        /// added on the left when left and by the rows added at the top when up; the new tiles are empty.
+        /// </summary>
+        public void Resize(uint columns, uint rows, bool left, bool up)
+        {
+            int addedLeft = left ? (int)(columns - Columns) : 0;
+            int addedUp = up ? (int)(rows - Rows) : 0;
+            var tiles = new TileData[columns, rows];
+            foreach (TileData tile in Tiles)
+            {
+                tile.Column += addedLeft;
+                tile.Row += addedUp;
+                tiles[tile.Column, tile.Row] = tile;
+            }
+            for (int column = 0; column < columns; column++)
+            {
+                for (int row = 0; row < rows; row++)
+                {
+                    if (tiles[column, row] == null)
+                        tiles[column, row] = new TileData(this, column, row);
+                }
+            }
+            Columns = columns;
+            Rows = rows;
+            Tiles = tiles;
+        }
+
         protected override void ChannelDefinitions_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (ChannelsChanged != null) ChannelsChanged(this, e);
@@ -307,8 +327,8 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         public TileLayer TileLayer { get; private set; }
-        public int Column { get; private set; }
-        public int Row { get; private set; }
+        public int Column { get; internal set; }
+        public int Row { get; internal set; }
         public bool Acquired { get; set; }
         public bool Queued { get; set; }
 

@@ -1,10 +1,13 @@
 // Stand-in for the pyramid service and the channel to it. The real service is a separate server
 // process that renders tiles into pyramids on disk; it is not rebuilt. This one runs in the same
 // process and draws no pixels: it checks the image to draw, reports the area it was asked to draw
-// as changed, and reports each request as completed.
+// as changed, grows the image size in a resized pyramid's definition file and records its new
+// physical and pixel sizes (moving no tiles), and reports each request as completed.
 using System;
 using System.IO;
 using System.ServiceModel;
+using System.Xml.Linq;
+using Maps.Common.Pyramid;
 using Rendario.Applications.Perseus.ImagePyramidServiceClient;
 using Rendario.PyramidService.Types;
 
@@ -63,6 +66,20 @@ namespace Rendario.PyramidService.ServiceClient
 
         public void ResizeImagePyramid(ImagePyramidResizeOptions options)
         {
+            ImagePyramidParameters parameters = options.ImagePyramidParameters;
+            string path = Path.Combine(parameters.ProjectLocation, parameters.PyramidRelativeLocation, "data", ImagePyramid.DefinitionFileName);
+            if (!File.Exists(path))
+            {
+                Complete("Image pyramid definition file not found: " + path);
+                return;
+            }
+            XElement root = XElement.Load(path);
+            root.SetAttributeValue("ImageWidth", (int)root.Attribute("ImageWidth") + options.LeftExtent + options.RightExtent);
+            root.SetAttributeValue("ImageHeight", (int)root.Attribute("ImageHeight") + options.TopExtent + options.BottomExtent);
+            root.Elements("PixelSize").Remove();
+            root.Elements("PhysicalSize").Remove();
+            root.Add(ImagePyramid.WriteSize("PixelSize", options.PixelSize), ImagePyramid.WriteSize("PhysicalSize", options.PhysicalSize));
+            root.Save(path);
             Complete(null);
         }
 
