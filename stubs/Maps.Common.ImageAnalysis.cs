@@ -1,4 +1,5 @@
-// Stand-in for Maps.Common.ImageAnalysis: adds the pixels of gray 8- or 16-bit image buffers to a histogram.
+// Stand-in for Maps.Common.ImageAnalysis: adds the pixels of gray 8- or 16-bit and 8-bit indexed image
+// buffers to a histogram; an indexed pixel counts by its palette index.
 using System.Windows.Media;
 using Maps.Common.Utils;
 using Maps.Common.Various;
@@ -17,7 +18,7 @@ namespace Maps.Common.ImageAnalysis
         public void AddBitmapBuffer(ImageBuffer buffer)
         {
             bool is16Bit = buffer.Format == PixelFormats.Gray16;
-            if (!is16Bit && buffer.Format != PixelFormats.Gray8)
+            if (!is16Bit && buffer.Format != PixelFormats.Gray8 && buffer.Format != PixelFormats.Indexed8)
                 return;
             for (int y = 0; y < buffer.PixelHeight; y++)
             {
