@@ -308,7 +308,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             int consecutiveErrorCounter = 0;
             do
             {
-                updatePyramidThreadRun.WaitOne();
+                updatePyramidThreadRun.WaitOne(TimeSpan.FromSeconds(5));
                 if (!IsUpdatePyramidThreadExiting)
                 {
                     job = null;
@@ -396,7 +396,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                                     job.Finished.Set();
                             }
 
-                            if (updateQueue.Count > 0)
+                            if (updateQueue.Count > 0 && !putAtEndOfQueue)
                                 updatePyramidThreadRun.Set();
                         }
 
@@ -853,12 +853,6 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         {
             lock (this.pyramids)
             {
-                ImagePyramidRecord old;
-                if (this.pyramids.TryGetValue(id, out old))
-                {
-                    UnwatchImagePyramidRecord(old);
-                }
-
                 ImagePyramidRecord record = new ImagePyramidRecord(pyramid, parameters, tileImageProvider, multiChannelPyramidGuid);
                 WatchImagePyramidRecord(record);
 
@@ -1309,6 +1303,8 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                     serviceProxy.Channel.Closing -= onServiceUnusable;
                     serviceProxy.Channel.Faulted -= onServiceUnusable;
                     serviceProxy.ImagePyramidUpdateCompleted -= onResizeCompleted;
+                    completedEvent.Dispose();
+                    unusableEvent.Dispose();
                     if (serviceResults == null)
                         throw new Exception("Error encountered during resizing image pyramid: Connection with service has been lost");
                     if (serviceResults.ExceptionMessage != null)
@@ -2551,6 +2547,8 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 serviceProxy.Channel.Closing -= onServiceUnusable;
                 serviceProxy.Channel.Faulted -= onServiceUnusable;
                 serviceProxy.ImagePyramidUpdateCompleted -= onDrawCompleted;
+                completedEvent.Dispose();
+                unusableEvent.Dispose();
                 if (serviceResults == null)
                     throw new Exception(tileDesc + ": Connection with service has been lost");
                 if (serviceResults.ExceptionMessage != null)
@@ -2917,6 +2915,11 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         {
             this.IsUpdatePyramidThreadExiting = true;
             this.updatePyramidThreadRun.Set();
+            projectService.CurrentProjectChanging -= new EventHandler<CurrentProjectChangedEventArgs>(ProjectManager_CurrentProjectChanging);
+            this.projectWatcher.ProjectChanged -= new EventHandler<ProjectChangeEventArgs>(projectWatcher_ProjectChanged);
+            this.projectWatcher.LayerAdded -= new EventHandler<LayerAddedEventArgs>(projectWatcher_LayerAdded);
+            this.projectWatcher.LayerRemoved -= new EventHandler<LayerRemovedEventArgs>(projectWatcher_LayerRemoved);
+            this.projectWatcher.TileLayerResized -= new EventHandler<TileLayerResizedEventArgs>(projectWatcher_TileLayerResized);
             RemoveAll();
 
             if (this.serviceProxy != null && this.serviceProxy.Channel != null)

@@ -92,6 +92,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 rawImage = tempRawImage;
             }
             dstImage.SetImageData(areaToCopy.X, areaToCopy.Y, rawImage);
+            rawImage.Dispose();
         }
 
 
