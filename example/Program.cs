@@ -35,7 +35,7 @@ namespace Example
             {
                 ImportPyramid(projectLocation, layer);
             }
-            catch (Exception e) when (e is FileNotFoundException || e is TypeLoadException)
+            catch (Exception e) when ((e is FileNotFoundException || e is TypeLoadException) && e.Message.Contains("PresentationCore"))
             {
                 Console.WriteLine("Importing the pyramid needs Windows' PresentationCore, which this runtime lacks.");
             }
