@@ -203,11 +203,11 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             int zPlane = 0;
             int timeFrame = 0;
 
-            EventHandler enlightenmentProgressChanged = (o, e) => UpdateProgress(channel, zPlane, timeFrame);
+            EventHandler imageFileHelperProgressChanged = (o, e) => UpdateProgress(channel, zPlane, timeFrame);
 
             try
             {
-                imageFileHelper.ProgressChanged += enlightenmentProgressChanged;
+                imageFileHelper.ProgressChanged += imageFileHelperProgressChanged;
                 if (FullPyramidLocation.Length > 0)
                 {
                     using (var tileImageProviderCache = new PerseusBitmapCache(16777216))
@@ -266,7 +266,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             }
             finally
             {
-                imageFileHelper.ProgressChanged -= enlightenmentProgressChanged;
+                imageFileHelper.ProgressChanged -= imageFileHelperProgressChanged;
             }
         }
 

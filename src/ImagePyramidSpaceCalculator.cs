@@ -141,7 +141,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
                 for (int pass = 0; pass < 2; ++pass)    // two passes: 1st with only acquired tiles, 2nd with acquired and queued tiles
                 {
-                    long Space = 0;
+                    long space = 0;
 
                     // prepare bit array marking filled squares in tile grid
                     for (int i = 0; i < sizeInTiles.Height; i++)
@@ -156,7 +156,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                             continue;
                         }
 
-                        Space += LogsOverheadPerTile;        // we assume that each tile will have 1 (and only 1) corresponding log
+                        space += LogsOverheadPerTile;        // we assume that each tile will have 1 (and only 1) corresponding log
 
                         // fill out bit array in tile area, which is marked filled
                         int startX = imagePos.X + tile.Column * scanResolutionWidth;
@@ -267,26 +267,26 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                     sizeInTiles = prevSizeInTiles;
 
                     // calculate ImagePyramid overhead on the disk
-                    Space += fullTilesCount * averageTileFilledFragmentSize + emptyTilesCount * averageTileEmptyFragmentSize;
+                    space += fullTilesCount * averageTileFilledFragmentSize + emptyTilesCount * averageTileEmptyFragmentSize;
                     if (fullTilesCount > 0 || emptyTilesCount > 0) // if at least one tile exists
                     {
-                        Space += PyramidOverhead;
+                        space += PyramidOverhead;
                     }
 
                     // calculate space needed for one channel
-                    SpacePerChannel = Space;
+                    SpacePerChannel = space;
 
                     // calculate space needed for all channels
-                    Space *= numChannels;
+                    space *= numChannels;
 
                     switch (pass)
                     {
                         case 0:
-                            AcquiredSpace = Space;
+                            AcquiredSpace = space;
                             break;
 
                         case 1:
-                            TotalSpace = Space;
+                            TotalSpace = space;
                             break;
                     }
                 }

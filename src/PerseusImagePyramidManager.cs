@@ -974,10 +974,10 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 record.ImagePyramid.Dispose();
             }
 
-            PyramidUpdatedJob job2 = new PyramidUpdatedJob() { Guid = id };
+            PyramidUpdatedJob updatedJob = new PyramidUpdatedJob() { Guid = id };
             lock (this.updateQueue)
             {
-                this.updateQueue.Add(job2);
+                this.updateQueue.Add(updatedJob);
                 this.updatePyramidThreadRun.Set();
             }
         }
@@ -1335,10 +1335,10 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             ImagePyramid imagePyramid = null;
             ImagePyramid.PyramidParameters oldPyramidParameters = null;
             ITileImageProvider tileImageProvider = null;
-            var sourceData2 = job.SourceData;
+            var sourceData = job.SourceData;
             try
             {
-                string pyramidLocation = sourceData2.PyramidLocation;
+                string pyramidLocation = sourceData.PyramidLocation;
 
                 oldPyramidParameters = GetPyramidParameters(pyramidLocation);
 
@@ -1362,7 +1362,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 else
                 {
                     filePathTemplate = "l_{l}\\c_{c}\\tile_{r}.tif";
-                    imageSize = sourceData2.TileLayerViewRect.Size;
+                    imageSize = sourceData.TileLayerViewRect.Size;
                 }
 
                 if (job.Channel < 0)
@@ -1376,15 +1376,15 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                     }
                     tileImageProvider.PreprocessParameters = preprocessParameters;
                 }
-                else if (sourceData2.PixelFormat == PixelFormats.Gray16)
+                else if (sourceData.PixelFormat == PixelFormats.Gray16)
                 {
                     tileImageProvider = new TransparentGray16TileImageProvider(Path.Combine(pyramidLocation, "data"), tileSize, filePathTemplate, SharedTileImageCache16b, false);
                 }
-                else if (sourceData2.PixelFormat == PixelFormats.Bgra32)
+                else if (sourceData.PixelFormat == PixelFormats.Bgra32)
                 {
                     tileImageProvider = new PerseusTileImageProvider(Path.Combine(pyramidLocation, "data"), tileSize, filePathTemplate, SharedTileImageCache32b, false);
                 }
-                else if (sourceData2.PixelFormat == PixelFormats.Gray8)
+                else if (sourceData.PixelFormat == PixelFormats.Gray8)
                 {
                     tileImageProvider = new TransparentGrayscaleTileImageProvider(
                         Path.Combine(pyramidLocation, @"data"),
@@ -1442,7 +1442,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                         record.ImagePyramid.Dispose();
                         record.Dispose();
                     }
-                    ImagePyramidRecord newRecord = new ImagePyramidRecord(imagePyramid, oldPyramidParameters, tileImageProvider, sourceData2.MultiChannelGuid);
+                    ImagePyramidRecord newRecord = new ImagePyramidRecord(imagePyramid, oldPyramidParameters, tileImageProvider, sourceData.MultiChannelGuid);
                     WatchImagePyramidRecord(newRecord);
                     this.pyramids.Add(job.Guid, newRecord);
                     if (this.ImagePyramidAdded != null)
@@ -1506,9 +1506,9 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         {
             foreach (var layer in layerGroup.Layers)
             {
-                var layerGroup2 = layer as ILayerGroup;
-                if (layerGroup2 != null)
-                    this.InitializePyramidLayers(project, ref knownIds, layerGroup2);
+                var childLayerGroup = layer as ILayerGroup;
+                if (childLayerGroup != null)
+                    this.InitializePyramidLayers(project, ref knownIds, childLayerGroup);
 
                 this.InitializeLayer(project, ref knownIds, layer);
             }
@@ -2000,7 +2000,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             pyramidParameters = null;
             tileImageProvider = null;
 
-            bool isNewPreprocessParametersfile = false;
+            bool isNewPreprocessParametersFile = false;
             try
             {
                 // Check whether an image pyramid exists in the expected location
@@ -2018,20 +2018,20 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
                 if (pyramidParameters != null)
                 {
-                    MultiChannelPreprocessParameters preproceesParameters = MultiChannelPreprocessParameters.ReadFromFile(pyramidLocation);
-                    if (preproceesParameters != null)
+                    MultiChannelPreprocessParameters preprocessParameters = MultiChannelPreprocessParameters.ReadFromFile(pyramidLocation);
+                    if (preprocessParameters != null)
                     {
                         // Specify the correct number of channels
-                        pyramidParameters.Channels = preproceesParameters.Channels.Count;
+                        pyramidParameters.Channels = preprocessParameters.Channels.Count;
                         pyramidParameters.IsMultiChannel = true;
                     }
-                    else if (preproceesParameters == null) // Set to default in case preprocess parameters are missing
+                    else if (preprocessParameters == null) // Set to default in case preprocess parameters are missing
                     {
-                        preproceesParameters = new MultiChannelPreprocessParameters(pyramidParameters.Channels);
-                        isNewPreprocessParametersfile = true;
+                        preprocessParameters = new MultiChannelPreprocessParameters(pyramidParameters.Channels);
+                        isNewPreprocessParametersFile = true;
                         for (int channel = 0; channel < pyramidParameters.Channels; channel++)
                         {
-                            ChannelParameters parameters = (ChannelParameters)preproceesParameters.Channels[channel];
+                            ChannelParameters parameters = (ChannelParameters)preprocessParameters.Channels[channel];
                             parameters.IsVisible = true;
                             parameters.IsAdditive = false;
                             parameters.IsInverted = false;
@@ -2050,18 +2050,18 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
                     tileImageProvider = new MultiChannelTileImageProvider(pyramidParameters.Channels, pyramidLocation, @"data", pyramidParameters.TileSize, pyramidParameters.FilePathTemplate, SharedTileImageCache8b, SharedTileImageCache32b, SharedCompoundTileImageCache, pyramidFolderNameFormat, KeepTopmostTile);
                     ((MultiChannelTileImageProvider)tileImageProvider).PermitShadersOnUIThread = PermitShadersOnUIThread;
-                    if (isNewPreprocessParametersfile)
+                    if (isNewPreprocessParametersFile)
                     {
                         if (((ComputedTileImageProvider)tileImageProvider).DiskPixelFormat.BitsPerPixel == 16)
                         {
                             for (int channel = 0; channel < pyramidParameters.Channels; channel++)
                             {
-                                ChannelParameters parameters = (ChannelParameters)preproceesParameters.Channels[channel];
+                                ChannelParameters parameters = (ChannelParameters)preprocessParameters.Channels[channel];
                                 parameters.CameraScale = 65535.0;
                             }
                         }
                     }
-                    tileImageProvider.PreprocessParameters = preproceesParameters;
+                    tileImageProvider.PreprocessParameters = preprocessParameters;
 
                     imagePyramid = new ImagePyramid(pyramidParameters.TileSize, pyramidParameters.ImagePos, pyramidParameters.ImageSize, pyramidParameters.Step, pyramidParameters.Levels, tileImageProvider);
                     imagePyramid.PhysicalSize = pyramidParameters.PhysicalSize;
@@ -2181,10 +2181,10 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         private void RefreshTile(TileData tile, int channel, int plane, int timeFrame, string imageFilename, Rectangle subRect)
         {
             TileLayer tileLayer = tile.TileLayer;
-            string filename1 = tileLayer.GetTilePathInProject(imageFilename);
-            if (filename1 == null) //don't have valid filename
+            string tilePathInProject = tileLayer.GetTilePathInProject(imageFilename);
+            if (tilePathInProject == null) //don't have valid filename
                 return;
-            if (!File.Exists(Path.Combine(this.projectService.CurrentProject.FileSystemLocation, filename1)))
+            if (!File.Exists(Path.Combine(this.projectService.CurrentProject.FileSystemLocation, tilePathInProject)))
                 return; //tileLayer has file (until passing layerUpdateJobs, it is there)
             Point tileIndex = tileLayer.FindTileIndex(tile);
             PyramidSourceData sourceData = CreatePyramidSourceData(tileLayer, channel, projectService.CurrentProject.FileSystemLocation, GetPyramidLocationInProject(tileLayer, channel));
@@ -2284,7 +2284,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
             PyramidDrawImageJob job = new PyramidDrawImageJob()
                 {
-                    ImageFile = filename1,
+                    ImageFile = tilePathInProject,
                     BaseImagePath = projectService.CurrentProject.FileSystemLocation,
                     Guid = sourceData.Guid,
                     Channel = channel,
@@ -3005,13 +3005,13 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                     channelParameters.CameraPixelMax = pixelSaturation / (double)fullScaleInAppropriateBits;
                     channelParameters.CameraScale = pixelSaturation;
 
-                    foreach (var cercObj in channelDefinition.ColorMaps)
+                    foreach (var projectColorMap in channelDefinition.ColorMaps)
                     {
                         var colorMap = new Maps.Common.Various.ColorMap();
-                        colorMap.Color = cercObj.Color;
-                        colorMap.IsSolid = cercObj.IsSolid;
-                        colorMap.UserMinPixelIntensity = cercObj.UserMinPixelIntensity;
-                        colorMap.UserMaxPixelIntensity = cercObj.UserMaxPixelIntensity;
+                        colorMap.Color = projectColorMap.Color;
+                        colorMap.IsSolid = projectColorMap.IsSolid;
+                        colorMap.UserMinPixelIntensity = projectColorMap.UserMinPixelIntensity;
+                        colorMap.UserMaxPixelIntensity = projectColorMap.UserMaxPixelIntensity;
                         channelParameters.ColorMaps.Add(colorMap);
                     }
 
@@ -3060,12 +3060,12 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
                     foreach (var colorMap in channel.ColorMaps)
                     {
-                        var cercObj = new Rendario.Applications.Perseus.Project.ColorMap();
-                        cercObj.Color = colorMap.Color;
-                        cercObj.IsSolid = colorMap.IsSolid;
-                        cercObj.UserMinPixelIntensity = colorMap.UserMinPixelIntensity;
-                        cercObj.UserMaxPixelIntensity = colorMap.UserMaxPixelIntensity;
-                        channelDefinition.ColorMaps.Add(cercObj);
+                        var projectColorMap = new Rendario.Applications.Perseus.Project.ColorMap();
+                        projectColorMap.Color = colorMap.Color;
+                        projectColorMap.IsSolid = colorMap.IsSolid;
+                        projectColorMap.UserMinPixelIntensity = colorMap.UserMinPixelIntensity;
+                        projectColorMap.UserMaxPixelIntensity = colorMap.UserMaxPixelIntensity;
+                        channelDefinition.ColorMaps.Add(projectColorMap);
                     }
 
                     foreach (var kvp in channel.Metadata)
