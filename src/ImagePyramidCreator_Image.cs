@@ -307,7 +307,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             else
             {
                 minValue = 0;
-                maxValue = 255;
+                maxValue = byte.MaxValue;
             }
             for (int k = 0; k < imageFileHelper.NumChannels; k++)
             {
@@ -344,8 +344,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                             Vector srcVector = new Vector(imageFileHelper.PixelWidth, imageFileHelper.PixelHeight);
                             Vector dstVector = importMatrix.Transform(srcVector);
                             Size imageSize = new Size((int)Math.Round(Math.Abs(dstVector.X)), (int)Math.Round(Math.Abs(dstVector.Y)));
-                            Point offset;
-                            offset = new Point();
+                            Point offset = new Point();
 
                             Size pyramidSize = imageSize;
                             if (isMultiImageLayer)

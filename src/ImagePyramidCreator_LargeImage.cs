@@ -120,7 +120,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 }
                 using (var largePyramidImage = LargePyramidImage.Create(new Size((int)largeImage.Width, (int)largeImage.Height), pyramidLocation, pixelFormat, 5242880L))
                 {
-                    var pyramid = (Maps.Common.Pyramid.ImagePyramid)largePyramidImage.GetUnderlyingObject();
+                    var pyramid = (ImagePyramid)largePyramidImage.GetUnderlyingObject();
                     var tileSize = pyramid.TileSize;
                     int numRows = (int)largeImage.Height / tileSize.Height;     //index
                     int numCols = (int)largeImage.Width / tileSize.Width;

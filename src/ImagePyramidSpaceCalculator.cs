@@ -91,7 +91,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                     baseLevelSize.Height -= (int)((tileLayer.Rows - 1) * scanResolutionHeight * tileOverlapVertical);
                 }
 
-                sizeInTiles = new Size((int)Math.Ceiling((double)baseLevelSize.Width / (double)pyramidTileSize), (int)Math.Ceiling((double)baseLevelSize.Height / (double)pyramidTileSize));
+                sizeInTiles = new Size((int)Math.Ceiling((double)baseLevelSize.Width / pyramidTileSize), (int)Math.Ceiling((double)baseLevelSize.Height / pyramidTileSize));
                 imagePos = Point.Empty;
             }
 

@@ -570,7 +570,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
         public void RefreshTileLayer(TileLayer tileLayer)
         {
-            foreach (ChannelDefinition cd in ((MultiChannelVisibleLayer)tileLayer).ChannelDefinitions)
+            foreach (ChannelDefinition cd in tileLayer.ChannelDefinitions)
             {
                 Remove(cd.Guid);
             }
@@ -1811,7 +1811,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             string pyramidLocation = GetPyramidLocation(project, layer, 0);
             string paramsLocation = GetPyramidLocation(project, layer, -1); //preview and config files go here
             var creator = new ImagePyramidCreator_LargeImage(layer, pyramidLocation, paramsLocation);
-            ((IImagePyramidCreator)creator).Finished += (sender, e) =>
+            creator.Finished += (sender, e) =>
                                     {
                                         if (e.Exception == null)
                                         {
@@ -1853,7 +1853,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                                             ImagePyramid pyramid = ImportPyramid(layer);
                                             if (pyramid != null)
                                             {
-                                                double ratio = (double)pyramid.ImageSize.Width / (double)pyramid.ImageSize.Height;
+                                                double ratio = (double)pyramid.ImageSize.Width / pyramid.ImageSize.Height;
                                                 layer.VerticalFieldWidth = layer.HorizontalFieldWidth / ratio;
                                             }
                                         }
@@ -2044,7 +2044,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                             parameters.ComputedPixelMax = 1.0;
                             parameters.ComputedPixelMin = 0.0;
                             parameters.CameraPixelMax = 1.0;
-                            parameters.CameraScale = 255.0;
+                            parameters.CameraScale = byte.MaxValue;
                         }
                     }
 
@@ -2057,7 +2057,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                             for (int channel = 0; channel < pyramidParameters.Channels; channel++)
                             {
                                 ChannelParameters parameters = (ChannelParameters)preprocessParameters.Channels[channel];
-                                parameters.CameraScale = 65535.0;
+                                parameters.CameraScale = ushort.MaxValue;
                             }
                         }
                     }
@@ -2997,7 +2997,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
                     var histogram = histogramManager.GetOrCreateHistogram(channelDefinition.Guid);
                     ushort pixelSaturation = histogram.MaxPixelIntensity;
-                    ushort fullScaleInAppropriateBits = pixelSaturation > 255 ? FULL_BITS16 : FULL_BITS8;
+                    ushort fullScaleInAppropriateBits = pixelSaturation > FULL_BITS8 ? FULL_BITS16 : FULL_BITS8;
                     channelParameters.PixelMax = channelDefinition.UserMaxPixelIntensity / (double)fullScaleInAppropriateBits;
                     channelParameters.PixelMin = channelDefinition.UserMinPixelIntensity / (double)fullScaleInAppropriateBits;
                     channelParameters.ComputedPixelMax = histogram.PixelMax / (double)fullScaleInAppropriateBits;
