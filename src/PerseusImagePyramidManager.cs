@@ -240,7 +240,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 this.updatePyramidThread.Start();
             }
 
-            projectService.CurrentProjectChanging += new EventHandler<CurrentProjectChangedEventArgs>(ProjectManager_CurrentProjectChanging);
+            projectService.CurrentProjectChanging += new EventHandler<CurrentProjectChangedEventArgs>(projectService_CurrentProjectChanging);
 
             this.projectWatcher = projectWatcher;
             this.perseusApplicationInfo = perseusApplicationInfo;
@@ -259,7 +259,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             this.pluginContainer = pluginContainer;
         }
 
-        private void ProjectManager_CurrentProjectChanging(object sender, EventArgs e)
+        private void projectService_CurrentProjectChanging(object sender, EventArgs e)
         {
             this.RemoveAll();
 
@@ -1040,7 +1040,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                             this.ImagePyramidRemoved(this, new PyramidChangedEventArgs(key));
                     }
                 }
-                RemovePyramidRecords(pyramidsToRemove);
+                RemovePyramidUpdateJobs(pyramidsToRemove);
             }
 
             foreach (var record in recordsToDeactivate)
@@ -1068,7 +1068,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                             this.ImagePyramidRemoved(this, new PyramidChangedEventArgs(key));
                     }
                 }
-                RemovePyramidRecords(knownIdsToRemove);
+                RemovePyramidUpdateJobs(knownIdsToRemove);
             }
 
             foreach (var record in recordsToDeactivate)
@@ -1080,7 +1080,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             }
         }
 
-        private void RemovePyramidRecords(List<Guid> knownIdsToRemove)
+        private void RemovePyramidUpdateJobs(List<Guid> knownIdsToRemove)
         {
             lock (this.updateQueue)
             {
@@ -2915,7 +2915,7 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         {
             this.IsUpdatePyramidThreadExiting = true;
             this.updatePyramidThreadRun.Set();
-            projectService.CurrentProjectChanging -= new EventHandler<CurrentProjectChangedEventArgs>(ProjectManager_CurrentProjectChanging);
+            projectService.CurrentProjectChanging -= new EventHandler<CurrentProjectChangedEventArgs>(projectService_CurrentProjectChanging);
             this.projectWatcher.ProjectChanged -= new EventHandler<ProjectChangeEventArgs>(projectWatcher_ProjectChanged);
             this.projectWatcher.LayerAdded -= new EventHandler<LayerAddedEventArgs>(projectWatcher_LayerAdded);
             this.projectWatcher.LayerRemoved -= new EventHandler<LayerRemovedEventArgs>(projectWatcher_LayerRemoved);
